@@ -36,7 +36,7 @@ namespace hdv_transfer
         private static string mag_lista = "1,2,3,4,5,6,7,8,9,10,11,12,13,14,15"; // lista magazynow
         private static string mar_lista = "HD,Harley";
         private static string stat_lista = "MAG,MA1,DPZ,SPR"; // statusy SPR, MAG, MA1, DPZ
-        private static string hdv_host = "nazwa_hosta";
+        private static string hdv_host = "203.0.113.10";
         private static string hdv_user = "nazwa_usera";
         private static string hdv_pass = "haslo_usera";
         private static string hdv_path = "folder_na_host";
@@ -173,6 +173,16 @@ namespace hdv_transfer
                 need_save = true; ;
             }
 
+            try
+            {
+                hdv_host = config.AppSettings.Settings["hdv_host"].Value.ToString().Trim();
+            }
+            catch
+            {
+                config.AppSettings.Settings.Add("hdv_host", hdv_host);
+                need_save = true; ;
+            }
+
             if (need_save) config.Save();
 
             baza = new DataSet("CV_SYSTEM");
@@ -233,7 +243,6 @@ namespace hdv_transfer
                     dealer_nazwa = par["line_adr1"].ToString() + " " + par["line_adr2"].ToString() + " " + par["line_adr3"].ToString();
             }
 
-            hdv_host = "203.0.113.10";
             hdv_user = "dealer_ftp";
             hdv_path = "uploads";
             hdv_pass = "HDV_PASSWORD_PLACEHOLDER";
@@ -430,7 +439,7 @@ namespace hdv_transfer
 
                     qr = "SELECT tk.kod_prod, tk.dostawca, IFNULL((SELECT SUM(stan) FROM MGZ_MAGAZYN WHERE indeks=tk.indeks AND FIND_IN_SET(magazyn,'" + msk + "')),0) AS stan ";
                     qr += "FROM MGZ_KATALOG tk ";
-                    if (dostawca > 0)
+                    if (dostawca > 0 && dostawca != 9999)
                     {
                         qr += " WHERE tk.dostawca=" + dostawca.ToString() + " ";
                     }
