@@ -2,6 +2,7 @@
 -- only the tables and columns that hdv_transfer reads, with a few rows that the
 -- report's filters keep and drop. Loaded by stubs/start into MariaDB; loading it
 -- again starts from the same rows.
+SET NAMES utf8mb4;
 CREATE DATABASE IF NOT EXISTS cv_system CHARACTER SET utf8mb4;
 USE cv_system;
 
