@@ -289,17 +289,23 @@ namespace hdv_transfer
             {
                 Console.WriteLine("Kod dealera ma mieć dokładnie sześć znaków a w parametrach wpisano: " + dealer_kod);
                 Console.WriteLine();
-                Console.WriteLine("\n\nWciśnij ENTER...");
-                Console.ReadKey();
+                if (tryb_pracy == "MANUAL")
+                {
+                    Console.WriteLine("\n\nWciśnij ENTER...");
+                    Console.ReadKey();
+                }
                 return;
             }
 
             if (!System.IO.Directory.Exists(pth_temp))
             {
-                Console.WriteLine("Nie istnieje folder roboczy: " + pth_temp, "Utwórz folder roboczy!!!");
+                Console.WriteLine("Nie istnieje folder roboczy: " + pth_temp + Environment.NewLine + "Utwórz folder roboczy!!!");
                 Console.WriteLine();
-                Console.WriteLine("\n\nWciśnij ENTER...");
-                Console.ReadKey();
+                if (tryb_pracy == "MANUAL")
+                {
+                    Console.WriteLine("\n\nWciśnij ENTER...");
+                    Console.ReadKey();
+                }
                 return;
             }
 
@@ -419,6 +425,7 @@ namespace hdv_transfer
 
                     if (conn.State == ConnectionState.Open)
                     {
+                        ret = true;
                     // MAGAZYN
                         System.Console.WriteLine(tms() + "Analiza danych CV_MGZ");
                         // analiza stanów magazynowych
@@ -463,7 +470,7 @@ namespace hdv_transfer
                     List<MySqlParameter> prms = new List<MySqlParameter>();
                     for(int i=0;i<mar_lst.Length;i++)
                     {
-                        if (mrs.Length > 0) mrs += "OR ";
+                        if (mrs.Length > 0 && mar_lst[i].Length > 0) mrs += "OR ";
                         if (mar_lst[i].Length > 0)
                         {
                             mrs += "marka LIKE @mar" + i.ToString() + " ";
@@ -475,7 +482,7 @@ namespace hdv_transfer
                     string sts = "";
                     for(int i=0;i<stat_lst.Length;i++)
                     {
-                        if (sts.Length > 0) sts += "OR ";
+                        if (sts.Length > 0 && stat_lst[i].Length > 0) sts += "OR ";
                         if (stat_lst[i].Length > 0)
                         {
                             sts += "status=@st" + i.ToString() + " ";
@@ -500,7 +507,6 @@ namespace hdv_transfer
 														ret = false;
 													}
 
-                    ret = true;
                     }
                 conn.Close();
 
@@ -549,24 +555,24 @@ namespace hdv_transfer
         }
         private static string show_ilosc(decimal il)
         {
-            string ret = "{0:#,###0.0000;- #,###0.0000;0}";
+            string ret = "{0:###0.0000;- ###0.0000;0}";
             string il_c = il.ToString("#0.0000");
             int lp = il_c.Length;
             if (il_c.Substring(lp - 1, 1) == "0")
             {
-                ret = "{0:#,###0.000;- #,###0.000;0}";
+                ret = "{0:###0.000;- ###0.000;0}";
                 lp--;
                 if (il_c.Substring(lp - 1, 1) == "0")
                 {
-                    ret = "{0:#,###0.00;- #,###0.00;0}";
+                    ret = "{0:###0.00;- ###0.00;0}";
                     lp--;
                     if (il_c.Substring(lp - 1, 1) == "0")
                     {
-                        ret = "{0:#,###0.0;- #,###0.0;0}";
+                        ret = "{0:###0.0;- ###0.0;0}";
                         lp--;
                         if (il_c.Substring(lp - 1, 1) == "0")
                         {
-                            ret = "{0:#,###0;- #,###0;0}";
+                            ret = "{0:###0;- ###0;0}";
                         }
                     }
                 }
@@ -847,7 +853,7 @@ namespace hdv_transfer
                 FtpWebResponse response = (FtpWebResponse)ftpRequest.GetResponse();
                 response.Close();
             }
-            catch { }
+            catch { retv = false; }
             return retv;
         }
             public static void FTP_DeleteFile(string ftpURL, string UserName, string Password, string ftpDirectory, string FileName)

@@ -189,8 +189,14 @@ public class ProgramTests
     }
 
     [Fact]
-    public void UploadRefused_EndsWithFailure_AndKeepsDataLast()
+    public void QueryFailedOrUploadRefused_EndsWithFailure_AndKeepsDataLast()
     {
+        var query = NewDir(("dealer_kod", "200008"), ("stat_lista", ""));
+        var failed = Run(query, answer: 'T');
+        Assert.Contains("Nie udało się wygenerować raportu", failed);
+        Assert.False(File.Exists($"{FtpFiles}/bikestock/200008_{Stamp}_BIKES.CSV"));
+        Assert.Equal("1410-07-15", Setting(query, "data_last"));
+
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
