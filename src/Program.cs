@@ -470,9 +470,9 @@ namespace hdv_transfer
                     List<MySqlParameter> prms = new List<MySqlParameter>();
                     for(int i=0;i<mar_lst.Length;i++)
                     {
-                        if (mrs.Length > 0 && mar_lst[i].Length > 0) mrs += "OR ";
                         if (mar_lst[i].Length > 0)
                         {
+                            if (mrs.Length > 0) mrs += "OR ";
                             mrs += "marka LIKE @mar" + i.ToString() + " ";
                             prms.Add(new MySqlParameter("@mar" + i.ToString(), "%" + mar_lst[i].Trim() + "%"));
                         }
@@ -482,9 +482,9 @@ namespace hdv_transfer
                     string sts = "";
                     for(int i=0;i<stat_lst.Length;i++)
                     {
-                        if (sts.Length > 0 && stat_lst[i].Length > 0) sts += "OR ";
                         if (stat_lst[i].Length > 0)
                         {
+                            if (sts.Length > 0) sts += "OR ";
                             sts += "status=@st" + i.ToString() + " ";
                             prms.Add(new MySqlParameter("@st" + i.ToString(), stat_lst[i]));
                         }
