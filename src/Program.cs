@@ -101,7 +101,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("pth_temp", pth_temp);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -111,7 +111,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("dzien_raportu", dzien_raportu);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -121,7 +121,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("mag_lista", mag_lista);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -131,7 +131,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("mar_lista", mar_lista);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -141,7 +141,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("stat_lista", stat_lista);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -151,7 +151,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("dealer_kod", dealer_kod);
-                need_save = true; ;
+                need_save = true;
             }
             try
             {
@@ -160,7 +160,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("hdv_kod", hdv_kod);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -170,7 +170,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("data_last", data_last);
-                need_save = true; ;
+                need_save = true;
             }
 
             try
@@ -180,7 +180,7 @@ namespace hdv_transfer
             catch
             {
                 config.AppSettings.Settings.Add("hdv_host", hdv_host);
-                need_save = true; ;
+                need_save = true;
             }
 
             if (need_save) config.Save();
