@@ -362,7 +362,6 @@ namespace hdv_transfer
         #region HDV and File-Gen
         private static bool gen_HDV()
         {
-            DateTime now = DateTime.Now;
             if (gen_pliki())
             {
                 // odczyt parametrow z CONFIG
@@ -388,8 +387,6 @@ namespace hdv_transfer
         }
         private static bool gen_pliki()
         {
-            DateTime now = DateTime.Now;
-
             int dostawca = 0;
             try
             {
@@ -397,11 +394,6 @@ namespace hdv_transfer
             }
             catch { }
 
-            DataTable tresc_parts = new DataTable();
-            tresc_parts.Columns.Add("partno", typeof(string));
-            tresc_parts.Columns.Add("quantity", typeof(decimal));
-            tresc_parts.Columns.Add("net", typeof(decimal));
-            tresc_parts.Columns.Add("flag", typeof(string));
             bool ret = false;
 
             string qr = "";
@@ -713,8 +705,7 @@ namespace hdv_transfer
                 for (int i = 0; i < par.Rows.Count; i++)
                 {
                     string parm = par.Rows[i]["klucz"].ToString();
-                    Type tp = (typeof(string));
-                    trg.Columns.Add(parm, tp);
+                    trg.Columns.Add(parm, typeof(string));
                 }
                 r_par = trg.NewRow();
 
