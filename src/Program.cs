@@ -505,8 +505,7 @@ namespace hdv_transfer
 
             if (ret) // mam dane do raportu wiec proboje zapisać na ftp
             {
-                string  c_DealerNumber    = dealer_kod;
-                string fn = c_DealerNumber + "_" + DateTime.Now.ToString("yyMMdd");
+                string fn = dealer_kod + "_" + DateTime.Now.ToString("yyMMdd");
                 string tresc = "";
 
                 string pth_parts = Path.Combine(pth_temp, fn + "_PARTS.CSV");
@@ -518,7 +517,7 @@ namespace hdv_transfer
                     string _partNumber = dr["kod_prod"].ToString();
                     if (_partNumber.Length > 0)
                     {
-                        tresc += c_DealerNumber + "," + _partNumber.Replace(",", ".") + "," + show_ilosc(stan).Replace(",", ".") + Environment.NewLine;
+                        tresc += dealer_kod + "," + _partNumber.Replace(",", ".") + "," + show_ilosc(stan).Replace(",", ".") + Environment.NewLine;
                     }
                 }
                 File.WriteAllText(pth_parts, tresc);
@@ -530,7 +529,7 @@ namespace hdv_transfer
                 {
                     DataRow dr = sps_t.Rows[i];
                     decimal stan = 1;
-                    tresc += c_DealerNumber + "," + dr["nr_nadwoz"].ToString().Replace(",",".") + "," + stan.ToString().Replace(",", ".") + Environment.NewLine;
+                    tresc += dealer_kod + "," + dr["nr_nadwoz"].ToString().Replace(",",".") + "," + stan.ToString().Replace(",", ".") + Environment.NewLine;
                 }
                 File.WriteAllText(pth_bikes, tresc);
 
@@ -577,21 +576,17 @@ namespace hdv_transfer
         #region send_HD
         private static bool send_one(string plk)
         {
-            string srv = hdv_host;
-            
             string dir = "/files/" + ((plk.ToUpper().Contains("PARTS")) ? "partstock" : "bikestock" ) + "/";
-            string usr = hdv_user;
-            string pas = hdv_pass;
 
             bool ret = true;
 
             string pl2 = Path.GetFileName(plk);
             System.Console.WriteLine("");
             System.Console.WriteLine(tms() + "Zapis na serwer FTP: " + pl2);
-            FTP_DeleteFile(srv, usr, pas, dir, pl2);
+            FTP_DeleteFile(hdv_host, hdv_user, hdv_pass, dir, pl2);
             
 
-            ret = FTP_UploadFile(srv, usr, pas, dir, pl2,plk);
+            ret = FTP_UploadFile(hdv_host, hdv_user, hdv_pass, dir, pl2,plk);
             System.Console.WriteLine(tms() + "Status transferu: " + ((ret) ? "OK" : "nieudany..."));
 
 
