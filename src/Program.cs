@@ -792,7 +792,7 @@ namespace hdv_transfer
                 throw ex;
             }
         }
-            public static bool FTP_UploadFile(string ftpURL, string UserName, string Password, string ftpDirectory, string FileName, string LocalDirectory)
+            public static bool FTP_UploadFile(string ftpURL, string UserName, string Password, string ftpDirectory, string FileName, string LocalFile)
         {
             bool retv = true;
             // przetwarzanie nazwy pliku
@@ -819,7 +819,7 @@ namespace hdv_transfer
             ftpRequest.KeepAlive = false;
             
 
-            using (System.IO.FileStream Fs = System.IO.File.OpenRead(LocalDirectory))
+            using (System.IO.FileStream Fs = System.IO.File.OpenRead(LocalFile))
             {
                 try
                 {
@@ -829,7 +829,7 @@ namespace hdv_transfer
                 }
                 catch
                 {
-                    System.Console.WriteLine("Błąd wysyłki: " + srv + Environment.NewLine + "dla: " + LocalDirectory);
+                    System.Console.WriteLine("Błąd wysyłki: " + srv + Environment.NewLine + "dla: " + LocalFile);
                     retv = false;
                 }
             }
